@@ -180,7 +180,7 @@ internal sealed class App : ApplicationContext
     {
         // The payload carries one argument per line, with blank lines dropped and entries trimmed.
         // An empty payload becomes --pick, so a forward with no arguments still opens the picker.
-        var args = payload.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var args = payload.Split('\n').Select(a => a.Trim()).Where(a => a.Length > 0).ToArray();
         if (args.Length == 0) args = new[] { "--pick" };
         HandleCommand(args);
     }
@@ -331,9 +331,9 @@ internal sealed class App : ApplicationContext
         // The header widths match the padding in each row. The handle is printed as at least eight
         // hex digits with 0x, the form --hwnd accepts.
         sb.AppendLine($"{"HWND",-14} {"PID",-8} {"APP",-18} {"SIZE",-12} TITLE");
-        // visibleOnly: false includes windows that are not visible, so the list is wider than what
-        // is on screen.
-        foreach (var w in WindowEnumerator.Enumerate(visibleOnly: false))
+        // includeInfrastructure: true includes windows that are not visible, so the list is wider
+        // than what is on screen.
+        foreach (var w in WindowEnumerator.Enumerate(includeInfrastructure: true))
         {
             var size = w.Minimized ? "min" : $"{w.Bounds.Width}x{w.Bounds.Height}";
             sb.AppendLine($"0x{w.Hwnd.ToInt64():X8}     {w.Pid,-8} {Truncate(w.ProcessName, 18),-18} {size,-12} {w.DisplayTitle}");
@@ -426,7 +426,7 @@ internal sealed class App : ApplicationContext
             // shown only for comparison.
             Line(sb, "handle", hwnd, "the window you named");
             Line(sb, "GA_ROOT", NativeMethods.GetAncestor(hwnd, NativeMethods.GA_ROOT), "the top-level window DWM would have to mirror");
-            var why = WindowEnumerator.WhyNotMirrorable(hwnd);
+            var why = WindowEnumerator.WhyNotMirrorable(hwnd, null);
             sb.AppendLine();
             sb.AppendLine(why is null ? "result   : mirrorable as-is" : "result   : NOT mirrorable - " + why);
         }
@@ -486,7 +486,7 @@ internal sealed class App : ApplicationContext
     private static bool TryParsePoint(string s, out System.Drawing.Point pt)
     {
         pt = System.Drawing.Point.Empty;
-        var parts = s.Split(',', StringSplitOptions.TrimEntries);
+        var parts = s.Split(',').Select(part => part.Trim()).ToArray();
         // The trailing pattern test is always true and only serves to assign pt inside the
         // expression. pt is set only when both numbers parse; otherwise it stays Empty.
         return parts.Length == 2 && int.TryParse(parts[0], out var x) && int.TryParse(parts[1], out var y)

@@ -181,7 +181,7 @@ internal static class SelfTest
     /// Every drag uses a 160x120 minimum, which matches the numbers the clamping checks expect.
     /// </summary>
     private static Rectangle Drag(Rectangle start, WindowEdge edges, int dx, int dy) =>
-        ResizeGeometry.Drag(start, edges, dx, dy, minWidth: 160, minHeight: 120);
+        ResizeGeometry.Drag(start, edges, dx, dy, minW: 160, minH: 120);
 
     private static Rectangle Aspect(Rectangle r, WindowEdge edges, double aspect, int frame, int border, int minW, int minH) =>
         ResizeGeometry.KeepAspect(r, edges, aspect, frame, border, minW, minH);

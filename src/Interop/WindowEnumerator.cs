@@ -67,7 +67,7 @@ internal static class WindowEnumerator
                 if (!visible && !includeInfrastructure) return true;
 
                 // WS_EX_TOOLWINDOW windows never appear in Alt+Tab. Neither do WS_CHILD, WS_EX_NOACTIVATE or cloaked ones.
-                IntPtr style = NativeMethods.GetStyle(hwnd);
+                nint style = NativeMethods.GetStyle(hwnd);
                 bool toolWindow = (NativeMethods.GetExStyle(hwnd) & NativeMethods.WS_EX_TOOLWINDOW) != 0;
                 bool childWindow = (style & NativeMethods.WS_CHILD) != 0;
                 // A window with an owner (a dialog or popup) is dropped in normal mode but kept in
@@ -214,7 +214,7 @@ internal static class WindowEnumerator
 
         // The top-level under the cursor is not something a DWM preview can follow (shell, our own window):
         // walk the Z-order below it rather than giving up.
-        for (IntPtr h = NativeMethods.GetWindow(root, NativeMethods.GW_HWNDNEXT), i = 0; h != IntPtr.Zero && i < 128; h = NativeMethods.GetWindow(h, NativeMethods.GW_HWNDNEXT), i++)
+        for (nint h = NativeMethods.GetWindow(root, NativeMethods.GW_HWNDNEXT), i = 0; h != IntPtr.Zero && i < 128; h = NativeMethods.GetWindow(h, NativeMethods.GW_HWNDNEXT), i++)
         {
             // Each window below the root is climbed to its own root; the original root and zero
             // roots are skipped, at most 128 windows are visited, and the candidate must contain
