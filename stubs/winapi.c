@@ -656,7 +656,7 @@ int DwmQueryThumbnailSourceSize(intptr_t key, SIZE *size)
     return 0;
 }
 
-/* Paints the source's current pixels, scaled, into the destination rectangle, blended by the opacity. */
+/* Paints the source's current pixels, scaled, into the destination rectangle, faded toward black by the opacity. */
 static void paint(Thumb *t)
 {
     XWindowAttributes sa, da;
@@ -674,9 +674,8 @@ static void paint(Thumb *t)
         for (int x = 0; x < w; x++) {
             unsigned long s = XGetPixel(from, x * sa.width / w, y * sa.height / h);
             if (a < 255) {
-                unsigned long d = XGetPixel(to, x, y), m = 0;
-                for (int shift = 0; shift < 24; shift += 8)
-                    m |= ((((s >> shift) & 255) * a + ((d >> shift) & 255) * (255 - a)) / 255) << shift;
+                unsigned long m = 0;
+                for (int shift = 0; shift < 24; shift += 8) m |= (((s >> shift) & 255) * a / 255) << shift;
                 s = m;
             }
             XPutPixel(to, x, y, s);

@@ -204,7 +204,16 @@ internal sealed class HostWindow : System.Windows.Forms.NativeWindow, IDisposabl
         // The handle check lets Dispose run even when the window has already been destroyed.
         if (Handle != nint.Zero)
         {
-            DestroyHandle();
+            // Mono's X11 driver takes every window it destroys for a control's and throws for this
+            // one; the handle is then only let go, and the window ends with the process.
+            try
+            {
+                DestroyHandle();
+            }
+            catch (InvalidCastException)
+            {
+                ReleaseHandle();
+            }
         }
     }
 }

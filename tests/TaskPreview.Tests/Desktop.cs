@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using Xunit;
 
@@ -12,9 +13,9 @@ namespace TaskPreview.Tests;
 /// </summary>
 internal sealed class Desktop : IDisposable
 {
-    private static int _next;
     private readonly List<Process> _processes = new();
-    public string Display { get; }
+    private static int _next;
+    public string Display { get; private set; } = string.Empty;
     public string Home { get; } = Path.Combine(Path.GetTempPath(), "tp-home-" + Guid.NewGuid().ToString("N"));
     public static string Bin => AppDomain.CurrentDomain.BaseDirectory;
     public string LogText => ReadOrEmpty(Path.Combine(Home, ".local/share/TaskPreview/taskpreview.log"));
@@ -23,12 +24,19 @@ internal sealed class Desktop : IDisposable
     public Desktop(bool display = true, bool composite = true, bool tray = false)
     {
         Directory.CreateDirectory(Home);
-        Display = ":" + (300 + Process.GetCurrentProcess().Id % 200 + 200 * (Interlocked.Increment(ref _next) % 8));
         if (!display) return;
-        var args = $"{Display} -screen 0 1280x800x24 -nolisten tcp" + (composite ? "" : " -extension Composite");
-        _processes.Add(Process.Start(new ProcessStartInfo("Xvfb", args) { UseShellExecute = false, RedirectStandardError = true })!);
-        WaitFor(() => File.Exists("/tmp/.X11-unix/X" + Display.Substring(1)), "Xvfb " + Display);
-        if (tray) Launch("trayer", "--edge", "top", "--align", "right", "--widthtype", "pixel", "--width", "120", "--height", "24");
+        var extra = composite ? "" : " -extension Composite";
+        for (int attempt = 0; Display.Length == 0; attempt++)
+        {
+            Display = ":" + (100 + (Process.GetCurrentProcess().Id * 13 + Interlocked.Increment(ref _next)) % 800);
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
+            _processes.Add(xvfb);
+            WaitFor(() => xvfb.HasExited || Tool("xdpyinfo").Length > 0, "Xvfb " + Display);
+            if (xvfb.HasExited && attempt < 5) Display = string.Empty;
+        }
+        if (!tray) return;
+        var trayer = Spawn("trayer", "--edge", "top", "--align", "right", "--widthtype", "pixel", "--width", "120", "--height", "24");
+        WaitFor(() => trayer.HasExited ? throw new Exception("trayer: " + trayer.StandardError.ReadToEnd()) : TrayPanel().Contains("child"), "trayer");
     }
 
     private ProcessStartInfo Info(string file, IEnumerable<string> args)
@@ -52,9 +60,17 @@ internal sealed class Desktop : IDisposable
     /// <summary>Starts an X program (xclock, xterm …) and waits until it has a window.</summary>
     public Process Launch(string program, params string[] args)
     {
+        var p = Spawn(program, args);
+        WaitFor(() => p.HasExited ? throw new Exception(program + ": " + p.StandardError.ReadToEnd())
+            : Tool("xdotool", "search", "--pid", p.Id.ToString()).Trim().Length > 0, program);
+        return p;
+    }
+
+    /// <summary>Starts a program on this display, stopped with the desktop.</summary>
+    public Process Spawn(string program, params string[] args)
+    {
         var p = Process.Start(Info(program, args))!;
         _processes.Add(p);
-        WaitFor(() => Tool("xdotool", "search", "--pid", p.Id.ToString()).Trim().Length > 0 || program == "trayer" && Tool("xdotool", "search", "--class", "trayer").Length > 0, program);
         return p;
     }
 
@@ -63,7 +79,55 @@ internal sealed class Desktop : IDisposable
         Tool("xdotool", "search", "--onlyvisible", "--pid", p.Id.ToString()).Split('\n').Where(s => s.Length > 0).Select(long.Parse).Min();
 
     /// <summary>The tray panel's windows: trayer's own one, and one more for each embedded icon.</summary>
-    public string TrayPanel() => Tool("xwininfo", "-children", "-id", Tool("xdotool", "search", "--name", "^panel$").Trim());
+    public string TrayPanel()
+    {
+        var panel = Tool("xdotool", "search", "--name", "^panel$").Trim();
+        return panel.Length == 0 ? string.Empty : Tool("xwininfo", "-children", "-id", panel);
+    }
+
+    /// <summary>The program's preview windows on this display (layered tool windows): bounds and whether they are shown.</summary>
+    public List<(long Id, Rectangle Bounds, bool Shown)> Previews()
+    {
+        var found = new List<(long, Rectangle, bool)>();
+        foreach (var line in Tool("xwininfo", "-root", "-children").Split('\n').Where(l => l.Contains("(has no name)")))
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(line, @"^\s*0x([0-9a-f]+) .*?(\d+)x(\d+)\+(-?\d+)\+(-?\d+)");
+            if (!m.Success || int.Parse(m.Groups[2].Value) < 120 || int.Parse(m.Groups[3].Value) < 100) continue;
+            var id = m.Groups[1].Value;
+            var props = Tool("xprop", "-id", "0x" + id, "_NET_WM_WINDOW_TYPE", "_NET_WM_WINDOW_OPACITY");
+            if (!props.Contains("UTILITY") || !props.Contains("OPACITY(CARDINAL)")) continue;
+            found.Add((Convert.ToInt64(id, 16),
+                new Rectangle(int.Parse(m.Groups[4].Value), int.Parse(m.Groups[5].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value)),
+                Tool("xwininfo", "-id", "0x" + id).Contains("IsViewable")));
+        }
+        return found;
+    }
+
+    /// <summary>Waits for exactly one shown preview and returns its bounds.</summary>
+    public Rectangle OnePreview()
+    {
+        WaitFor(() => Previews().Count(p => p.Shown) == 1, "one preview");
+        return Previews().Single(p => p.Shown).Bounds;
+    }
+
+    /// <summary>The red, green and blue of one screen pixel.</summary>
+    public string Pixel(int x, int y) =>
+        System.Text.RegularExpressions.Regex.Match(Tool("import", "-window", "root", "-crop", $"1x1+{x}+{y}", "-depth", "8", "txt:-"), @"\((\d+,\d+,\d+)").Groups[1].Value;
+
+    /// <summary>Presses the left button at one point, moves in steps to another and releases, as a hand does.</summary>
+    public void Drag(int x1, int y1, int x2, int y2)
+    {
+        Tool("xdotool", "mousemove", $"{x1}", $"{y1}");
+        Thread.Sleep(300);
+        Tool("xdotool", "mousedown", "1");
+        Thread.Sleep(300);
+        Tool("xdotool", "mousemove", $"{(x1 + x2) / 2}", $"{(y1 + y2) / 2}");
+        Thread.Sleep(300);
+        Tool("xdotool", "mousemove", $"{x2}", $"{y2}");
+        Thread.Sleep(300);
+        Tool("xdotool", "mouseup", "1");
+        Thread.Sleep(500);
+    }
 
     /// <summary>Runs TaskPreview.exe to its end and returns what it printed.</summary>
     public string Run(params string[] args)
