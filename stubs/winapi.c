@@ -15,6 +15,7 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef intptr_t HWND;
 typedef int BOOL;
@@ -37,32 +38,46 @@ typedef BOOL (*ENUMPROC)(HWND, intptr_t);
 #define WS_EX_TRANSPARENT 0x20L
 #define WM_HOTKEY 0x0312
 
-static Display *dpy;
-static int failed;
+static Display *dpy, *keys_dpy, *paint_dpy;
+static __thread int failed;
+static int keys_failed;
+static int (*mono_handler)(Display *, XErrorEvent *);
 
-static int on_error(Display *d, XErrorEvent *e) { (void)d; (void)e; failed = 1; return 0; }
+/* Errors on the stand-in's own connections only mark the call as failed; Mono's go on to Mono's handler. */
+static int on_error(Display *d, XErrorEvent *e)
+{
+    if (d == keys_dpy) { if (e->error_code == BadAccess) keys_failed = 1; return 0; }
+    if (d == dpy || d == paint_dpy || !mono_handler) { failed = 1; return 0; }
+    return mono_handler(d, e);
+}
+
+static void install_handler(void)
+{
+    int (*current)(Display *, XErrorEvent *) = XSetErrorHandler(on_error);
+    if (current != on_error) mono_handler = current;
+}
 
 /* Every call runs with errors caught, so a window that vanished mid-call only makes it answer 0. */
-static int (*saved_handler)(Display *, XErrorEvent *);
 static Display *begin(void)
 {
     if (!dpy) dpy = XOpenDisplay(NULL);
     if (!dpy) return NULL;
-    saved_handler = XSetErrorHandler(on_error);
+    install_handler();
     failed = 0;
     return dpy;
 }
-static void end(void) { XSync(dpy, False); XSetErrorHandler(saved_handler); }
+static void end(void) { XSync(dpy, False); }
 
 static Window root(void) { return DefaultRootWindow(dpy); }
 
-static int exists(Window w, XWindowAttributes *a)
+static int exists_on(Display *d, Window w, XWindowAttributes *a)
 {
     XWindowAttributes tmp;
     if (!w) return 0;
     failed = 0;
-    return XGetWindowAttributes(dpy, w, a ? a : &tmp) && !failed;
+    return XGetWindowAttributes(d, w, a ? a : &tmp) && !failed;
 }
+static int exists(Window w, XWindowAttributes *a) { return exists_on(dpy, w, a); }
 
 static Window parent_of(Window w)
 {
@@ -512,11 +527,7 @@ BOOL AttachConsole(int pid) { (void)pid; return 1; }
 
 typedef struct { HWND hwnd; int id; unsigned mods, vk; KeyCode code; unsigned mask; int down; } Hotkey;
 static Hotkey hotkeys[64];
-static Display *keys_dpy;
 static pthread_mutex_t keys_lock = PTHREAD_MUTEX_INITIALIZER;
-static int keys_failed;
-
-static int on_key_error(Display *d, XErrorEvent *e) { (void)d; if (e->error_code == BadAccess) keys_failed = 1; return 0; }
 
 /* Delivers WM_HOTKEY to the registering window: Mono posts a _SWF_PostMessageAtom client message as a message. */
 static void *listen_keys(void *unused)
@@ -580,12 +591,11 @@ BOOL RegisterHotKey(HWND h, int id, unsigned mods, unsigned vk)
     if (slot) {
         *slot = (Hotkey){ h, id, mods, vk, code,
             ((mods & 1) ? Mod1Mask : 0) | ((mods & 2) ? ControlMask : 0) | ((mods & 4) ? ShiftMask : 0) | ((mods & 8) ? Mod4Mask : 0), 0 };
+        install_handler();
         XLockDisplay(keys_dpy);
-        int (*old)(Display *, XErrorEvent *) = XSetErrorHandler(on_key_error);
         keys_failed = 0;
         grab(slot, 1);
         XSync(keys_dpy, False);
-        XSetErrorHandler(old);
         XUnlockDisplay(keys_dpy);
         if (keys_failed) { grab(slot, 0); XFlush(keys_dpy); slot->hwnd = 0; slot = NULL; }
     }
@@ -607,67 +617,27 @@ BOOL UnregisterHotKey(HWND h, int id)
 
 /* ---------------------------------------------------------------- dwmapi */
 
-typedef struct { Window dest, src; THUMB_PROPS props; } Thumb;
+typedef struct { Window dest, src; THUMB_PROPS props; int due; } Thumb;
 static Thumb thumbs[64];
+static pthread_mutex_t thumbs_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t thumbs_due = PTHREAD_COND_INITIALIZER;
 
 static Thumb *thumb(intptr_t key) { return key > 0 && key <= 64 && thumbs[key - 1].dest ? &thumbs[key - 1] : NULL; }
 
-int DwmIsCompositionEnabled(BOOL *enabled)
-{
-    int op, ev, er;
-    *enabled = begin() && XQueryExtension(dpy, "Composite", &op, &ev, &er);
-    if (dpy) end();
-    return 0;
-}
-
-int DwmRegisterThumbnail(HWND dest, HWND src, intptr_t *key)
-{
-    *key = 0;
-    if (!begin()) return E_INVALIDARG;
-    int ok = exists(dest, NULL) && exists(src, NULL);
-    end();
-    for (int i = 0; ok && i < 64; i++)
-        if (!thumbs[i].dest) {
-            thumbs[i] = (Thumb){ dest, src, {0} };
-            *key = i + 1;
-            return 0;
-        }
-    return E_INVALIDARG;
-}
-
-int DwmUnregisterThumbnail(intptr_t key)
-{
-    Thumb *t = thumb(key);
-    if (!t) return E_INVALIDARG;
-    t->dest = 0;
-    return 0;
-}
-
-int DwmQueryThumbnailSourceSize(intptr_t key, SIZE *size)
-{
-    Thumb *t = thumb(key);
-    XWindowAttributes a;
-    if (!t || !begin()) return E_INVALIDARG;
-    int ok = exists(t->src, &a);
-    end();
-    if (!ok) return E_INVALIDARG;
-    size->cx = a.width;
-    size->cy = a.height;
-    return 0;
-}
-
 /* Paints the source's current pixels, scaled, into the destination rectangle, faded toward black by the opacity. */
-static void paint(Thumb *t)
+static void paint(Display *d, Thumb *t)
 {
     XWindowAttributes sa, da;
     RECT r = t->props.dest;
     int w = r.right - r.left, h = r.bottom - r.top;
     if (!t->props.visible || w <= 1 || h <= 1) return;
-    if (!exists(t->src, &sa) || sa.map_state != IsViewable || !exists(t->dest, &da) || da.map_state != IsViewable) return;
+    if (!exists_on(d, t->src, &sa) || sa.map_state != IsViewable || !exists_on(d, t->dest, &da) || da.map_state != IsViewable) return;
     if (sa.depth != da.depth) return;
-    XImage *from = XGetImage(dpy, t->src, 0, 0, sa.width, sa.height, AllPlanes, ZPixmap);
+    XImage *from = XGetImage(d, t->src, 0, 0, sa.width, sa.height, AllPlanes, ZPixmap);
+    XSync(d, False);
     if (!from || failed) { if (from) XDestroyImage(from); return; }
-    XImage *to = XGetImage(dpy, t->dest, r.left, r.top, w, h, AllPlanes, ZPixmap);
+    XImage *to = XGetImage(d, t->dest, r.left, r.top, w, h, AllPlanes, ZPixmap);
+    XSync(d, False);
     if (!to || failed) { XDestroyImage(from); if (to) XDestroyImage(to); return; }
     unsigned a = t->props.opacity;
     for (int y = 0; y < h; y++)
@@ -680,25 +650,100 @@ static void paint(Thumb *t)
             }
             XPutPixel(to, x, y, s);
         }
-    GC gc = XCreateGC(dpy, t->dest, 0, NULL);
-    XPutImage(dpy, t->dest, gc, to, 0, 0, r.left, r.top, w, h);
-    XFreeGC(dpy, gc);
+    XGCValues over = { .subwindow_mode = IncludeInferiors };   /* over the window's child controls too */
+    GC gc = XCreateGC(d, t->dest, GCSubwindowMode, &over);
+    XPutImage(d, t->dest, gc, to, 0, 0, r.left, r.top, w, h);
+    XFreeGC(d, gc);
+    XSync(d, False);
     XDestroyImage(from);
     XDestroyImage(to);
 }
 
+/* DWM draws a thumbnail over the window's own paint; so the painting is done a moment after each
+   properties update, on the stand-in's own connection, once the program has painted its window. */
+static void *painter(void *unused)
+{
+    (void)unused;
+    Display *d = paint_dpy = XOpenDisplay(NULL);
+    pthread_mutex_lock(&thumbs_lock);
+    for (;;) {
+        int any = 0;
+        for (int i = 0; i < 64; i++) any |= thumbs[i].dest && thumbs[i].due;
+        if (!any) { pthread_cond_wait(&thumbs_due, &thumbs_lock); continue; }
+        pthread_mutex_unlock(&thumbs_lock);
+        usleep(150 * 1000);
+        pthread_mutex_lock(&thumbs_lock);
+        for (int i = 0; i < 64; i++)
+            if (thumbs[i].dest && thumbs[i].due) { thumbs[i].due = 0; if (d) paint(d, &thumbs[i]); }
+    }
+    return NULL;
+}
+
+int DwmIsCompositionEnabled(BOOL *enabled)
+{
+    int op, ev, er;
+    *enabled = begin() && XQueryExtension(dpy, "Composite", &op, &ev, &er);
+    if (dpy) end();
+    return 0;
+}
+
+int DwmRegisterThumbnail(HWND dest, HWND src, intptr_t *key)
+{
+    static pthread_t thread;
+    *key = 0;
+    if (!begin()) return E_INVALIDARG;
+    int ok = exists(dest, NULL) && exists(src, NULL);
+    end();
+    if (ok && !thread && pthread_create(&thread, NULL, painter, NULL) == 0) pthread_detach(thread);
+    pthread_mutex_lock(&thumbs_lock);
+    for (int i = 0; ok && i < 64 && !*key; i++)
+        if (!thumbs[i].dest) {
+            thumbs[i] = (Thumb){ dest, src, {0}, 0 };
+            *key = i + 1;
+        }
+    pthread_mutex_unlock(&thumbs_lock);
+    return *key ? 0 : E_INVALIDARG;
+}
+
+int DwmUnregisterThumbnail(intptr_t key)
+{
+    pthread_mutex_lock(&thumbs_lock);
+    Thumb *t = thumb(key);
+    if (t) t->dest = 0;
+    pthread_mutex_unlock(&thumbs_lock);
+    return t ? 0 : E_INVALIDARG;
+}
+
+int DwmQueryThumbnailSourceSize(intptr_t key, SIZE *size)
+{
+    XWindowAttributes a;
+    pthread_mutex_lock(&thumbs_lock);
+    Thumb *t = thumb(key);
+    Window src = t ? t->src : 0;
+    pthread_mutex_unlock(&thumbs_lock);
+    if (!src || !begin()) return E_INVALIDARG;
+    int ok = exists(src, &a);
+    end();
+    if (!ok) return E_INVALIDARG;
+    size->cx = a.width;
+    size->cy = a.height;
+    return 0;
+}
+
 int DwmUpdateThumbnailProperties(intptr_t key, const THUMB_PROPS *p)
 {
+    pthread_mutex_lock(&thumbs_lock);
     Thumb *t = thumb(key);
-    if (!t) return E_INVALIDARG;
-    if (p->flags & 0x01) t->props.dest = p->dest;
-    if (p->flags & 0x04) t->props.opacity = p->opacity;
-    if (p->flags & 0x08) t->props.visible = p->visible;
-    if (p->flags & 0x10) t->props.client_only = p->client_only;
-    if (!begin()) return E_INVALIDARG;
-    paint(t);
-    end();
-    return 0;
+    if (t) {
+        if (p->flags & 0x01) t->props.dest = p->dest;
+        if (p->flags & 0x04) t->props.opacity = p->opacity;
+        if (p->flags & 0x08) t->props.visible = p->visible;
+        if (p->flags & 0x10) t->props.client_only = p->client_only;
+        t->due = 1;
+        pthread_cond_signal(&thumbs_due);
+    }
+    pthread_mutex_unlock(&thumbs_lock);
+    return t ? 0 : E_INVALIDARG;
 }
 
 /* Frame bounds are the window rectangle; nothing is ever cloaked. */
