@@ -542,8 +542,9 @@ static void *listen_keys(void *unused)
         pthread_mutex_lock(&keys_lock);
         for (int i = 0; i < 64; i++) {
             Hotkey *k = &hotkeys[i];
-            if (!k->hwnd || k->code != ev.xkey.keycode || k->mask != mask) continue;
+            if (!k->hwnd || k->code != ev.xkey.keycode) continue;
             if (ev.type == KeyRelease) { k->down = 0; continue; }
+            if (k->mask != mask) continue;
             if (k->down && (k->mods & 0x4000)) continue;
             k->down = 1;
             XEvent msg = {0};

@@ -15,6 +15,7 @@ internal sealed class Desktop : IDisposable
 {
     private readonly List<Process> _processes = new();
     private static int _next;
+    private Process? _xvfb;
     public string Display { get; private set; } = string.Empty;
     public string Home { get; } = Path.Combine(Path.GetTempPath(), "tp-home-" + Guid.NewGuid().ToString("N"));
     public static string Bin => AppDomain.CurrentDomain.BaseDirectory;
@@ -23,16 +24,23 @@ internal sealed class Desktop : IDisposable
 
     public Desktop(bool display = true, bool composite = true, bool tray = false)
     {
+        try { Open(display, composite, tray); }
+        catch { Dispose(); throw; }
+    }
+
+    private void Open(bool display, bool composite, bool tray)
+    {
         Directory.CreateDirectory(Home);
         if (!display) return;
         var extra = composite ? "" : " -extension Composite";
         for (int attempt = 0; Display.Length == 0; attempt++)
         {
-            Display = ":" + (100 + (Process.GetCurrentProcess().Id * 13 + Interlocked.Increment(ref _next)) % 800);
-            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
-            _processes.Add(xvfb);
-            WaitFor(() => xvfb.HasExited || Tool("xdpyinfo").Length > 0, "Xvfb " + Display);
-            if (xvfb.HasExited && attempt < 5) Display = string.Empty;
+            var n = 100 + (Process.GetCurrentProcess().Id * 13 + Interlocked.Increment(ref _next)) % 800;
+            if (File.Exists($"/tmp/.X{n}-lock")) continue;
+            Display = ":" + n;
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
+            WaitFor(() => _xvfb.HasExited || Tool("xdpyinfo").Length > 0, "Xvfb " + Display);
+            if (_xvfb.HasExited && attempt < 5) Display = string.Empty;
         }
         if (!tray) return;
         var trayer = Spawn("trayer", "--edge", "top", "--align", "right", "--widthtype", "pixel", "--width", "120", "--height", "24");
@@ -49,6 +57,8 @@ internal sealed class Desktop : IDisposable
             WorkingDirectory = Home,
         };
         info.EnvironmentVariables["DISPLAY"] = Display;
+        info.EnvironmentVariables["MONO_WINFORMS_XIM_STYLE"] = "disabled";
+        info.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH");
         info.EnvironmentVariables["HOME"] = Home;
         info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local/share");
@@ -62,7 +72,7 @@ internal sealed class Desktop : IDisposable
     {
         var p = Spawn(program, args);
         WaitFor(() => p.HasExited ? throw new Exception(program + ": " + p.StandardError.ReadToEnd())
-            : Tool("xdotool", "search", "--pid", p.Id.ToString()).Trim().Length > 0, program);
+            : Tool("xdotool", "search", "--onlyvisible", "--pid", p.Id.ToString()).Trim().Length > 0, program);
         return p;
     }
 
@@ -129,6 +139,19 @@ internal sealed class Desktop : IDisposable
         Thread.Sleep(500);
     }
 
+    /// <summary>Opens the tray icon's menu and clicks the item that far below the menu's top edge.</summary>
+    public void TrayMenu(int itemY)
+    {
+        Tool("xdotool", "mousemove", "1267", "13", "click", "3");
+        var menu = System.Text.RegularExpressions.Match.Empty;
+        WaitFor(() => (menu = System.Text.RegularExpressions.Regex.Match(Tool("xwininfo", "-root", "-children"), @"\(\)\s+(4\d\d)x\d+\+(\d+)\+(\d+)")).Success, "the tray menu");
+        Tool("xdotool", "mousemove", $"{int.Parse(menu.Groups[2].Value) + 100}", $"{int.Parse(menu.Groups[3].Value) + itemY}");
+        Thread.Sleep(300);
+        Tool("xdotool", "click", "1");
+    }
+
+    public bool HasWindowNamed(string pattern) => Tool("xdotool", "search", "--name", pattern).Length > 0;
+
     /// <summary>Runs TaskPreview.exe to its end and returns what it printed.</summary>
     public string Run(params string[] args)
     {
@@ -177,6 +200,11 @@ internal sealed class Desktop : IDisposable
         {
             try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch (InvalidOperationException) { }
             p.Dispose();
+        }
+        if (_xvfb is { HasExited: false })
+        {
+            Process.Start("kill", _xvfb.Id.ToString())!.WaitForExit();   // TERM, so Xvfb removes its lock
+            _xvfb.WaitForExit(5000);
         }
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
