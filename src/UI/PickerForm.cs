@@ -772,13 +772,15 @@ internal sealed class AimPad : Control
             return null;
         }
 
-        // Our own windows are not capturable targets.
-        _ = NativeMethods.GetWindowThreadProcessId(root, out uint pid);
+        // Our own windows are not capturable targets, and neither is what lies beneath them: the
+        // resolved root has already fallen through them, so the top-level under the point is tested.
+        _ = NativeMethods.GetWindowThreadProcessId(WindowEnumerator.TopLevelRoot(NativeMethods.WindowFromPoint(new() { X = screen.X, Y = screen.Y })), out uint pid);
         if (pid == (uint)Environment.ProcessId)
         {
             return null;
         }
 
+        _ = NativeMethods.GetWindowThreadProcessId(root, out pid);
         Rectangle bounds = NativeMethods.GetVisibleWindowRect(root);
         return new WindowInfo
         {

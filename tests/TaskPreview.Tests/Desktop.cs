@@ -40,6 +40,7 @@ internal sealed class Desktop : IDisposable
             Display = ":" + n;
             _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
             WaitFor(() => _xvfb.HasExited || Tool("xdpyinfo").Length > 0, "Xvfb " + Display);
+            Thread.Sleep(200);   // an Xvfb that found the display taken is gone by now
             if (_xvfb.HasExited && attempt < 5) Display = string.Empty;
         }
         if (!tray) return;

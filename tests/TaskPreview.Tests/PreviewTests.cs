@@ -58,9 +58,9 @@ public class PreviewTests
 
         Assert.Contains("= 2139062143", desktop.Tool("xprop", "-id", $"{id}", "_NET_WM_WINDOW_OPACITY"));   // 127 of 255
         Desktop.WaitFor(() => desktop.Pixel(preview.X + preview.Width / 2 - 30, preview.Y + 28 + 10) == "127,127,127", "the half-opaque mirror");
-        var before = Count(File.ReadAllText(Path.Combine(desktop.Home, "exposures.txt")), "Expose event");
-        Thread.Sleep(1500);
-        Assert.True(Count(File.ReadAllText(Path.Combine(desktop.Home, "exposures.txt")), "Expose event") > before + 2, "the source is poked to repaint");
+        int Exposures() => Count(File.ReadAllText(Path.Combine(desktop.Home, "exposures.txt")), "Expose event");
+        var before = Exposures();
+        Desktop.WaitFor(() => Exposures() > before + 2, "the source to be poked to repaint");
 
         // Click-through: a click on the close glyph goes to the window below, so the preview stays.
         desktop.Tool("xdotool", "mousemove", $"{preview.Right - 14}", $"{preview.Y + 14}", "click", "1");

@@ -81,24 +81,28 @@ public class TrayHotkeyPickerTests
     }
 
     [Fact]
-    public void AimingTheCrosshairHighlightsAndPinsTheWindow()
+    public void AimingTheCrosshairHighlightsAndPinsTheWindowButNotThroughThePicker()
     {
         using var desktop = new Desktop(tray: true);
-        var clock = desktop.Launch("xclock", "-geometry", "300x300+700+300");
+        var clock = desktop.WindowOf(desktop.Launch("xclock", "-geometry", "300x300+900+450"));
         desktop.Start();
         Desktop.WaitFor(() => desktop.HasWindowNamed("pick a window"), "the picker");
 
-        desktop.Tool("xdotool", "mousemove", "1032", "174");   // the crosshair
+        desktop.Drag(1032, 174, 950, 500);   // from the crosshair onto the picker, xclock lies beneath
+        Assert.True(desktop.HasWindowNamed("pick a window"));
+        Assert.DoesNotContain("created preview", desktop.LogText);
+
+        desktop.Tool("xdotool", "mousemove", "1032", "174");
         Thread.Sleep(300);
         desktop.Tool("xdotool", "mousedown", "1");
         Thread.Sleep(300);
-        desktop.Tool("xdotool", "mousemove", "1000", "400");
+        desktop.Tool("xdotool", "mousemove", "1100", "650");
         Thread.Sleep(300);
-        desktop.Tool("xdotool", "mousemove", "900", "500");
-        Desktop.WaitFor(() => desktop.Pixel(700 - 2, 500) == "76,141,246", "the highlight box over xclock");
+        desktop.Tool("xdotool", "mousemove", "1100", "700");
+        Desktop.WaitFor(() => desktop.Pixel(900 - 2, 700) == "76,141,246", "the highlight box over xclock");
         desktop.Tool("xdotool", "mouseup", "1");
 
-        Desktop.WaitFor(() => desktop.LogText.Contains($"created preview hwnd={desktop.WindowOf(clock):X} for xclock"), "the pin");
+        Desktop.WaitFor(() => desktop.LogText.Contains($"created preview hwnd={clock:X} for xclock"), "the pin");
         Desktop.WaitFor(() => !desktop.HasWindowNamed("pick a window"), "the picker to close");
     }
 }
