@@ -17,7 +17,9 @@ internal sealed class WindowInfo
 
     /// <summary>The title, or for an untitled window its app and class, so every row reads as something.</summary>
     public string DisplayTitle =>
-        !string.IsNullOrWhiteSpace(Title) ? Title : $"({ProcessName} {ClassName})".Replace("( ", "(").Replace(" )", ")");
+        !string.IsNullOrWhiteSpace(Title) ? Title
+        : ClassName.Length > 0 ? $"({ProcessName}, {ClassName})"
+        : $"({ProcessName})";
 
     /// <summary>The picker's Status column.</summary>
     public string Status => Minimized ? "minimised" : Cloaked ? "cloaked" : "normal";

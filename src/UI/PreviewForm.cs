@@ -143,16 +143,8 @@ internal sealed class PreviewForm : Form
         {
             var cp = base.CreateParams;
             cp.ExStyle |= unchecked((int)NativeMethods.WS_EX_TOOLWINDOW);
-            if (_settings?.LayeredForPassthrough ?? false) cp.ExStyle |= unchecked((int)NativeMethods.WS_EX_LAYERED);
             return cp;
         }
-    }
-
-    protected override void OnHandleCreated(EventArgs e)
-    {
-        base.OnHandleCreated(e);
-        // The handle is made in the constructor, before the settings fields are set; OnShown applies them.
-        if (_settings is not null) ApplyLayering();
     }
 
     protected override void OnShown(EventArgs e)
