@@ -125,8 +125,8 @@ internal sealed class Desktop : IDisposable
     public string Pixel(int x, int y) =>
         System.Text.RegularExpressions.Regex.Match(Tool("import", "-window", "root", "-crop", $"1x1+{x}+{y}", "-depth", "8", "txt:-"), @"\((\d+,\d+,\d+)").Groups[1].Value;
 
-    /// <summary>Presses the left button at one point, moves in steps to another and releases, as a hand does.</summary>
-    public void Drag(int x1, int y1, int x2, int y2)
+    /// <summary>Presses the left button at one point, moves in steps to another and releases, as a hand does; held runs before the release.</summary>
+    public void Drag(int x1, int y1, int x2, int y2, Action? held = null)
     {
         Tool("xdotool", "mousemove", $"{x1}", $"{y1}");
         Thread.Sleep(300);
@@ -136,6 +136,7 @@ internal sealed class Desktop : IDisposable
         Thread.Sleep(300);
         Tool("xdotool", "mousemove", $"{x2}", $"{y2}");
         Thread.Sleep(300);
+        held?.Invoke();
         Tool("xdotool", "mouseup", "1");
         Thread.Sleep(500);
     }

@@ -92,15 +92,8 @@ public class TrayHotkeyPickerTests
         Assert.True(desktop.HasWindowNamed("pick a window"));
         Assert.DoesNotContain("created preview", desktop.LogText);
 
-        desktop.Tool("xdotool", "mousemove", "1032", "174");
-        Thread.Sleep(300);
-        desktop.Tool("xdotool", "mousedown", "1");
-        Thread.Sleep(300);
-        desktop.Tool("xdotool", "mousemove", "1100", "650");
-        Thread.Sleep(300);
-        desktop.Tool("xdotool", "mousemove", "1100", "700");
-        Desktop.WaitFor(() => desktop.Pixel(900 - 2, 700) == "76,141,246", "the highlight box over xclock");
-        desktop.Tool("xdotool", "mouseup", "1");
+        desktop.Drag(1032, 174, 1100, 700, () =>
+            Desktop.WaitFor(() => desktop.Pixel(900 - 2, 700) == "76,141,246", "the highlight box over xclock"));
 
         Desktop.WaitFor(() => desktop.LogText.Contains($"created preview hwnd={clock:X} for xclock"), "the pin");
         Desktop.WaitFor(() => !desktop.HasWindowNamed("pick a window"), "the picker to close");
