@@ -193,8 +193,7 @@ internal sealed class PreviewForm : Form
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);
-        UpdateThumbnail();
-        Invalidate();
+        Invalidate();   // OnPaint moves the thumbnail to the new content area
     }
 
     protected override void OnFormClosed(FormClosedEventArgs e)
