@@ -38,7 +38,7 @@ internal sealed class Desktop : IDisposable
             var n = 100 + (Process.GetCurrentProcess().Id * 13 + Interlocked.Increment(ref _next)) % 800;
             if (File.Exists($"/tmp/.X{n}-lock")) continue;
             Display = ":" + n;
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 1280x800x24 -nolisten tcp -noreset{extra}") { UseShellExecute = false, RedirectStandardError = true })!;
             WaitFor(() => _xvfb.HasExited || Tool("xdpyinfo").Length > 0, "Xvfb " + Display);
             Thread.Sleep(200);   // an Xvfb that found the display taken is gone by now
             if (_xvfb.HasExited && attempt < 5) Display = string.Empty;
