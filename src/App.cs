@@ -496,12 +496,11 @@ internal sealed class App : ApplicationContext
     private static bool TryParseHandle(string s, out IntPtr h)
     {
         h = IntPtr.Zero;
-        // Hex needs the 0x prefix and anything else is read as decimal, so "0x1234" is 4660,
-        // "1234" is 1234, and a word such as "abc" is not a handle.
-        var hex = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
-        s = hex ? s[2..] : s;
-        if (!(hex ? long.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out var n)
-                  : long.TryParse(s, out n))) return false;
+        // Hex is tried first, so any string made only of digits is read as hex: "1234" becomes
+        // 0x1234 = 4660. The decimal attempt only matters for strings that hex parsing rejects.
+        s = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? s[2..] : s;
+        if (!long.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out var n) &&
+            !long.TryParse(s, out n)) return false;
         h = new IntPtr(n);
         return true;
     }

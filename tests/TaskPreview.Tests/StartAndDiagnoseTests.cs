@@ -29,7 +29,7 @@ public class StartAndDiagnoseTests
         Assert.Contains("GA_ROOTOWNER", report);
         Assert.Contains($"result   : would mirror 0x{desktop.WindowOf(clock):X} [top-level] XClock", report);
         Assert.Contains($"pin it by hand with:  TaskPreview.exe --hwnd 0x{desktop.WindowOf(clock):X}", report);
-        Assert.StartsWith("could not understand 'abc'", desktop.Run("--diagnose", "abc"));
+        Assert.StartsWith("could not understand 'xyz'", desktop.Run("--diagnose", "xyz"));
     }
 
     [Fact]
