@@ -140,7 +140,7 @@ internal static class NativeMethods
     public static extern bool UnregisterHotKey(nint hwnd, int id);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessageTimeoutW")]
-    public static extern nint SendMessageTimeout(nint hwnd, uint msg, nint wParam, nint lParam, uint flags, uint timeout, nint result);
+    public static extern nint SendMessageTimeout(nint hwnd, uint msg, nint wParam, nint lParam, uint flags, uint timeout, out nint result);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessageW")]
     public static extern nint SendMessage(nint hwnd, uint msg, nint wParam, string lParam);

@@ -46,11 +46,11 @@ internal static class WindowIcon
         foreach (int idx in new[] { NativeMethods.ICON_SMALL2, NativeMethods.ICON_SMALL, NativeMethods.ICON_BIG })
         {
             // SMTO_ABORTIFHUNG with a 120 ms timeout keeps a hung window from stalling the caller;
-            // a zero reply moves on to the next size.
+            // a failed send or a zero icon moves on to the next size.
             var reply = NativeMethods.SendMessageTimeout(hwnd, NativeMethods.WM_GETICON, (IntPtr)idx,
-                IntPtr.Zero, NativeMethods.SMTO_ABORTIFHUNG, 120, IntPtr.Zero);
-            if (reply == IntPtr.Zero) continue;
-            if (Clone(reply) is { } fromReply) return fromReply;
+                IntPtr.Zero, NativeMethods.SMTO_ABORTIFHUNG, 120, out IntPtr hIcon);
+            if (reply == IntPtr.Zero || hIcon == IntPtr.Zero) continue;
+            if (Clone(hIcon) is { } fromReply) return fromReply;
         }
         foreach (int offset in new[] { NativeMethods.GCLP_HICONSM, NativeMethods.GCLP_HICON })
         {
@@ -103,8 +103,8 @@ internal static class WindowIcon
     /// </summary>
     public static Bitmap ToBitmap(Icon? icon, int size)
     {
-        // A null icon yields an empty bitmap of the requested size; the caller owns and disposes
-        // the bitmap.
+        // A null icon, or one that fails to draw, yields an empty bitmap of the requested size; the
+        // caller owns and disposes the bitmap.
         var bitmap = new Bitmap(size, size);
         using var g = Graphics.FromImage(bitmap);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
@@ -112,7 +112,7 @@ internal static class WindowIcon
         if (icon != null)
         {
             try { g.DrawIcon(icon, new Rectangle(0, 0, size, size)); }
-            catch { bitmap.Dispose(); }
+            catch { g.Clear(Color.Transparent); }
         }
         return bitmap;
     }

@@ -107,9 +107,9 @@ internal sealed class PickerForm : Form
         // The timer starts only once the form is shown, so enumeration never runs before the
         // window handle exists.
         Shown += (_, _) => { _refresh.Start(); RefreshList(); FocusSearch(); };
-        // The thumbnail and highlight box are released here because they are not controls in this
-        // form's Controls tree.
-        FormClosed += (_, _) => { _preview.Dispose(); _halo.Dispose(); };
+        // The refresh timer, thumbnail and highlight box are released here because they are not
+        // controls in this form's Controls tree.
+        FormClosed += (_, _) => { _refresh.Dispose(); _preview.Dispose(); _halo.Dispose(); };
         KeyDown += OnKeyDownEx;
     }
 

@@ -58,7 +58,10 @@ internal sealed class TrayManager : IDisposable
 
     private void Rebuild()
     {
+        // Clear only detaches the old items; each is disposed, its dropdown with it, to free its handles.
+        var old = _menu.Items.Cast<ToolStripItem>().ToList();
         _menu.Items.Clear();
+        old.ForEach(i => i.Dispose());
 
         Add("New preview…  (Ctrl+Alt+N)", () => _app.ShowPicker());
         Add("Preview window under cursor  (Ctrl+Alt+M)", () => _app.PinWindowUnderCursor());
@@ -78,18 +81,18 @@ internal sealed class TrayManager : IDisposable
             var focus = new ToolStripMenuItem("Switch to app") { Tag = preview };
             // The handlers read the preview from item.Tag, which is set from the same loop
             // preview, so each submenu acts on its own window.
-            focus.Click += (_, _) => ((PreviewForm)item.Tag!).FocusTarget();
+            focus.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).FocusTarget());
 
             var topmost = new ToolStripMenuItem("Always on top") { Tag = preview, Checked = preview.IsTopMost };
-            topmost.Click += (_, _) => ((PreviewForm)item.Tag!).ToggleTopMost();
+            topmost.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).ToggleTopMost());
 
             var through = new ToolStripMenuItem("Click-through") { Tag = preview, Checked = preview.IsClickThrough };
             // The new value is the negation of IsClickThrough read at click time, not at menu
             // build time.
-            through.Click += (_, _) => ((PreviewForm)item.Tag!).SetClickThrough(!preview.IsClickThrough);
+            through.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).SetClickThrough(!preview.IsClickThrough));
 
             var close = new ToolStripMenuItem("Close preview") { Tag = preview };
-            close.Click += (_, _) => ((PreviewForm)item.Tag!).CloseSelf();
+            close.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).CloseSelf());
 
             item.DropDownItems.AddRange([focus, topmost, through, close]);
             previewsMenu.DropDownItems.Add(item);

@@ -65,7 +65,12 @@ public class TrayHotkeyPickerTests
         using var desktop = new Desktop(tray: true);
         desktop.Launch("xclock", "-geometry", "300x300+0+300");
         desktop.Launch("xterm", "-T", "Notes", "-geometry", "40x10+0+0");
-        desktop.Start();
+        Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", "--trace=M:TaskPreview.UI.PickerForm:RefreshList");
+        var app = desktop.Start();
+        Environment.SetEnvironmentVariable("MONO_ENV_OPTIONS", null);
+        int refreshes = 0;
+        app.OutputDataReceived += (_, e) => { if (e.Data?.Contains("ENTER: TaskPreview.UI.PickerForm:RefreshList") == true) Interlocked.Increment(ref refreshes); };
+        app.BeginOutputReadLine();
         Desktop.WaitFor(() => desktop.HasWindowNamed("pick a window"), "the picker");
 
         desktop.Tool("xdotool", "mousemove", "900", "500");
@@ -78,6 +83,9 @@ public class TrayHotkeyPickerTests
         Desktop.WaitFor(() => desktop.LogText.Contains("for xterm \"Notes\""), "the pin");
         Assert.DoesNotContain("for xclock", desktop.LogText);
         Desktop.WaitFor(() => !desktop.HasWindowNamed("pick a window"), "the picker to close");
+        int closedAt = refreshes;
+        Thread.Sleep(3000);   // the closed picker's 1.2 s refresh has stopped
+        Assert.Equal(closedAt, refreshes);
     }
 
     [Fact]
