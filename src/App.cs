@@ -140,24 +140,24 @@ internal sealed class App : ApplicationContext
         _host.UnregisterAll();
         if (!Settings.GlobalHotkeys) return;
 
-        const uint ca = 0x0002 | 0x0001; // MOD_CONTROL | MOD_ALT
+        const uint ctrlAlt = 0x0002 | 0x0001; // MOD_CONTROL | MOD_ALT
         // any becomes true as soon as one Register call returns true, so the log says unavailable
         // only when every chord failed.
         var any = false;
-        any |= _host.Register(ca, (uint)Keys.N, ShowPicker);
-        any |= _host.Register(ca, (uint)Keys.M, PinWindowUnderCursor);
+        any |= _host.Register(ctrlAlt, (uint)Keys.N, ShowPicker);
+        any |= _host.Register(ctrlAlt, (uint)Keys.M, PinWindowUnderCursor);
         // T, A and W act on whichever preview is under the cursor; see WithTargeted.
-        any |= _host.Register(ca, (uint)Keys.T, () => WithTargeted(p => p.ToggleClickThrough()));
-        any |= _host.Register(ca, (uint)Keys.A, () => WithTargeted(p => p.ToggleTopMost()));
-        any |= _host.Register(ca, (uint)Keys.W, () => WithTargeted(p => p.CloseSelf()));
-        any |= _host.Register(ca, (uint)Keys.H, () =>
+        any |= _host.Register(ctrlAlt, (uint)Keys.T, () => WithTargeted(p => p.ToggleClickThrough()));
+        any |= _host.Register(ctrlAlt, (uint)Keys.A, () => WithTargeted(p => p.ToggleTopMost()));
+        any |= _host.Register(ctrlAlt, (uint)Keys.W, () => WithTargeted(p => p.CloseSelf()));
+        any |= _host.Register(ctrlAlt, (uint)Keys.H, () =>
         {
             Previews.ToggleAllVisible();
             // The tray is updated right after the toggle so its hidden indicator matches
             // AllHidden.
             _tray?.SetHiddenState(Previews.AllHidden);
         });
-        any |= _host.Register(ca, (uint)Keys.X, Previews.CloseAll);
+        any |= _host.Register(ctrlAlt, (uint)Keys.X, Previews.CloseAll);
         Log.Info("global hotkeys: " + (any ? "registered" : "unavailable"));
     }
 

@@ -96,7 +96,7 @@ internal static class WindowEnumerator
                     if (toolWindow) return true;
                     if (string.IsNullOrWhiteSpace(title)) return true;
                     // No-activate windows are notifications, menus, and similar.
-                    if ((NativeMethods.GetExStyle(hwnd) & 0x08000000) != 0) return true;
+                    if ((NativeMethods.GetExStyle(hwnd) & NativeMethods.WS_EX_NOACTIVATE) != 0) return true;
                 }
                 else
                 {
