@@ -456,7 +456,7 @@ internal sealed class App : ApplicationContext
     /// Lists the other mirrorable top-level windows that lie below the hit window at
     /// this point, in z-order.
     /// </summary>
-    private static unsafe void OtherWindowsAt(System.Text.StringBuilder sb, System.Drawing.Point pt, IntPtr chosen)
+    private static void OtherWindowsAt(System.Text.StringBuilder sb, System.Drawing.Point pt, IntPtr chosen)
     {
         sb.AppendLine("other top-level windows under this point (z-order, most recent first):");
         var shown = 0;
@@ -468,7 +468,7 @@ internal sealed class App : ApplicationContext
 
         // The loop is bounded and also fenced against a cyclic z-order, which GetWindow
         // can report and which would otherwise spin here forever.
-        for (nint guard = 0; step != IntPtr.Zero && guard < 128 && shown < 6; step = NativeMethods.GetWindow(step, NativeMethods.GW_HWNDNEXT), guard++)
+        for (int guard = 0; step != IntPtr.Zero && guard < 128 && shown < 6; step = NativeMethods.GetWindow(step, NativeMethods.GW_HWNDNEXT), guard++)
         {
             var root = WindowEnumerator.TopLevelRoot(step);
             // Windows with no top-level root, and the chosen window itself, are skipped, so only

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Drawing;
-using TaskPreview.Interop;
 
 namespace TaskPreview.Interop;
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using TaskPreview.Interop;
 
 namespace TaskPreview.Interop;
 

@@ -82,8 +82,7 @@ internal static class WindowEnumerator
                 string title = NativeMethods.GetWindowTitle(hwnd);
                 if (IgnoredTitles.Contains(title)) return true;
 
-                uint pid = 0;
-                NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
+                NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
                 // A PID of 0 never counts as this process, so a failed lookup is not mistaken for
                 // one of our windows.
                 bool ownProcess = pid != 0 && pid == mine;
@@ -155,10 +154,10 @@ internal static class WindowEnumerator
     {
         // PID 0 is never looked up or cached.
         if (pid == 0) return string.Empty;
-        if (ProcessNameCache.TryGetValue(pid, out var cached)) return cached ?? string.Empty;
+        if (ProcessNameCache.TryGetValue(pid, out var cached)) return cached;
         // If the lookup throws, the PID's decimal text is used and cached like a real name; for
         // example, PID 4321 becomes "4321".
-        string name = string.Empty;
+        string name;
         try
         {
             using System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById((int)pid);

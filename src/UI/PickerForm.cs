@@ -286,7 +286,6 @@ internal sealed class PickerForm : Form
         // highlight. Otherwise the highlight tracks the target's visible bounds.
         _aim.AimMoved += info =>
         {
-            _aimed = info;
             if (info == null)
             {
                 _halo.Hide();
@@ -309,8 +308,6 @@ internal sealed class PickerForm : Form
             Close();
         };
     }
-
-    private WindowInfo? _aimed;
 
     /// <summary>
     /// Re-enumerates, filters and redraws the rows only when the visible content changed, then
@@ -494,7 +491,7 @@ internal sealed class PickerForm : Form
         // If a window is both minimised and cloaked, the minimised note wins.
         string note = info.Minimized ? "minimised - the mirror stays blank until you restore it"
             : info.Cloaked ? "on another virtual desktop"
-            : (string?)null;
+            : null;
         _info.Text = $"{info.DisplayTitle}\n{info.ProcessName} · hwnd 0x{hwnd.ToInt64():X} · {info.ClassName}"
             + (note == null ? string.Empty : $"\n\n{note}");
         UpdatePreviewRect();

@@ -79,20 +79,18 @@ internal sealed class TrayManager : IDisposable
             var item = new ToolStripMenuItem(Trim(preview.TargetTitle)) { Tag = preview };
 
             var focus = new ToolStripMenuItem("Switch to app") { Tag = preview };
-            // The handlers read the preview from item.Tag, which is set from the same loop
-            // preview, so each submenu acts on its own window.
-            focus.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).FocusTarget());
+            focus.Click += (_, _) => Run(() => preview.FocusTarget());
 
             var topmost = new ToolStripMenuItem("Always on top") { Tag = preview, Checked = preview.IsTopMost };
-            topmost.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).ToggleTopMost());
+            topmost.Click += (_, _) => Run(() => preview.ToggleTopMost());
 
             var through = new ToolStripMenuItem("Click-through") { Tag = preview, Checked = preview.IsClickThrough };
             // The new value is the negation of IsClickThrough read at click time, not at menu
             // build time.
-            through.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).SetClickThrough(!preview.IsClickThrough));
+            through.Click += (_, _) => Run(() => preview.SetClickThrough(!preview.IsClickThrough));
 
             var close = new ToolStripMenuItem("Close preview") { Tag = preview };
-            close.Click += (_, _) => Run(() => ((PreviewForm)item.Tag!).CloseSelf());
+            close.Click += (_, _) => Run(() => preview.CloseSelf());
 
             item.DropDownItems.AddRange([focus, topmost, through, close]);
             previewsMenu.DropDownItems.Add(item);
