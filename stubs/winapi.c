@@ -11,6 +11,7 @@
 #include <X11/Xatom.h>
 #include <X11/extensions/shape.h>
 #include <X11/extensions/XRes.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -529,17 +530,22 @@ typedef struct { HWND hwnd; int id; unsigned mods, vk; KeyCode code; unsigned ma
 static Hotkey hotkeys[64];
 static pthread_mutex_t keys_lock = PTHREAD_MUTEX_INITIALIZER;
 
-/* Delivers WM_HOTKEY to the registering window: Mono posts a _SWF_PostMessageAtom client message as a message. */
+/* Delivers WM_HOTKEY to the registering window: Mono posts a _SWF_PostMessageAtom client message as a message.
+ * Waits on the socket, not in XNextEvent, and reads under keys_lock: Xlib aborts when RegisterHotKey's XSync
+ * meets a refused grab while another thread waits for events on the same connection. The poll's 100 ms bound
+ * picks up key events that such an XSync has already read into Xlib's queue. */
 static void *listen_keys(void *unused)
 {
     (void)unused;
     Atom post = XInternAtom(keys_dpy, "_SWF_PostMessageAtom", False);
+    struct pollfd fd = { ConnectionNumber(keys_dpy), POLLIN, 0 };
     for (;;) {
         XEvent ev;
-        XNextEvent(keys_dpy, &ev);
-        if (ev.type != KeyPress && ev.type != KeyRelease) continue;
-        unsigned mask = ev.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
         pthread_mutex_lock(&keys_lock);
+        if (!XPending(keys_dpy)) { pthread_mutex_unlock(&keys_lock); poll(&fd, 1, 100); continue; }
+        XNextEvent(keys_dpy, &ev);
+        if (ev.type != KeyPress && ev.type != KeyRelease) { pthread_mutex_unlock(&keys_lock); continue; }
+        unsigned mask = ev.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
         for (int i = 0; i < 64; i++) {
             Hotkey *k = &hotkeys[i];
             if (!k->hwnd || k->code != ev.xkey.keycode) continue;
